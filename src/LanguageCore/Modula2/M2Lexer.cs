@@ -1,0 +1,13 @@
+using System;
+
+namespace Modula2Core
+{
+    enum M2TokenKind
+    {
+        Identifier,
+        Number,
+        String,
+        Symbol,
+        End,
+    }
+}
