@@ -94,6 +94,7 @@ internal sealed class ModulaParser
         if (_needsIoReadNumber) output.AppendLine("static int rb_console_read_number(double *value);");
         if (_needsArgs) output.AppendLine("static int rb_args_count(void);\nstatic const char *rb_args_get(int index);");
         if (_needsDateTime) output.AppendLine("static double rb_datetime_now(void);");
+        if (_needsMath) output.AppendLine("static double rb_math_sqrt(double value);\nstatic double rb_math_sin(double value);\nstatic double rb_math_cos(double value);\nstatic double rb_math_tan(double value);\nstatic double rb_math_atan(double value);\nstatic double rb_math_exp(double value);\nstatic double rb_math_ln(double value);\nstatic double rb_math_log10(double value);\nstatic double rb_math_abs(double value);");
         foreach (string prototype in _runtimePrototypes.OrderBy(value => value, StringComparer.Ordinal)) output.AppendLine("static " + prototype);
         if (_needsIo || _needsStdint || _needsMath || _needsArgs || _needsDateTime || _runtimePrototypes.Count > 0) output.AppendLine();
         foreach (string declaration in _typeC) output.AppendLine(declaration);

@@ -10,4 +10,6 @@ namespace Modula2Core
         Symbol,
         End,
     }
+
+    record M2Token(M2TokenKind Kind, string Text, int Line, int Column);
 }
