@@ -433,3 +433,484 @@ static int rb_regex_search(const char *text, const char *pattern)
 {
     return rb_regex_find(text, pattern, 0);
 }
+
+static int rb_hex_digit(char character)
+{
+    const char *digits = "0123456789abcdef";
+    const char *found = character != '\0' ? strchr(digits, tolower((unsigned char)character)) : NULL;
+    return found != NULL ? (int)(found - digits) : -1;
+}
+
+static int rb_crypto_hex_encode(const unsigned char *data, size_t length, char *output, size_t capacity)
+{
+    if (length * 2 >= capacity)
+        return 0;
+    for (size_t index = 0; index < length; index++) {
+        output[index * 2] = "0123456789abcdef"[data[index] >> 4];
+        output[index * 2 + 1] = "0123456789abcdef"[data[index] & 15];
+    }
+    output[length * 2] = '\0';
+    return 1;
+}
+
+static int rb_crypto_hex_decode(const char *text, unsigned char *output, size_t capacity, size_t *length)
+{
+    size_t size = strlen(text), count = size / 2;
+    if (size % 2 != 0 || count >= capacity)
+        return 0;
+    for (size_t index = 0; index < count; index++) {
+        int high = rb_hex_digit(text[index * 2]), low = rb_hex_digit(text[index * 2 + 1]);
+        if (high < 0 || low < 0)
+            return 0;
+        output[index] = (unsigned char)(high << 4 | low);
+    }
+    output[count] = '\0';
+    *length = count;
+    return 1;
+}
+
+static const char rb_base64_alphabet[] = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789+/";
+
+static int rb_crypto_base64_encode(const unsigned char *data, size_t length, char *output, size_t capacity)
+{
+    size_t at = 0;
+    if ((length + 2) / 3 * 4 >= capacity)
+        return 0;
+    for (size_t index = 0; index < length; index += 3) {
+        uint32_t group = (uint32_t)data[index] << 16 | (index + 1 < length ? (uint32_t)data[index + 1] << 8 : 0) |
+            (index + 2 < length ? data[index + 2] : 0);
+        output[at++] = rb_base64_alphabet[group >> 18 & 63];
+        output[at++] = rb_base64_alphabet[group >> 12 & 63];
+        output[at++] = index + 1 < length ? rb_base64_alphabet[group >> 6 & 63] : '=';
+        output[at++] = index + 2 < length ? rb_base64_alphabet[group & 63] : '=';
+    }
+    output[at] = '\0';
+    return 1;
+}
+
+/* Padded base64 only: a multiple of four characters, with '=' only as the last one or two. */
+static int rb_crypto_base64_decode(const char *text, unsigned char *output, size_t capacity, size_t *length)
+{
+    size_t size = strlen(text), count = 0;
+    if (size % 4 != 0)
+        return 0;
+    for (size_t index = 0; index < size; index += 4) {
+        uint32_t group = 0;
+        int padding = 0;
+        for (int offset = 0; offset < 4; offset++) {
+            char character = text[index + offset];
+            const char *found = strchr(rb_base64_alphabet, character);
+            if (character == '=' && index + 4 == size && (offset == 3 || (offset == 2 && text[index + 3] == '=')))
+                padding++;
+            else if (found == NULL || padding > 0)
+                return 0;
+            group = group << 6 | (uint32_t)(found != NULL && character != '=' ? found - rb_base64_alphabet : 0);
+        }
+        if (count + 3 - padding >= capacity)
+            return 0;
+        output[count++] = (unsigned char)(group >> 16);
+        if (padding < 2)
+            output[count++] = (unsigned char)(group >> 8);
+        if (padding < 1)
+            output[count++] = (unsigned char)group;
+    }
+    if (count >= capacity)
+        return 0;
+    output[count] = '\0';
+    *length = count;
+    return 1;
+}
+
+static uint32_t rb_load_big_endian(const unsigned char *bytes)
+{
+    return (uint32_t)bytes[0] << 24 | (uint32_t)bytes[1] << 16 | (uint32_t)bytes[2] << 8 | bytes[3];
+}
+
+static uint32_t rb_rotate_left(uint32_t value, int count)
+{
+    return value << count | value >> (32 - count);
+}
+
+static uint32_t rb_rotate_right(uint32_t value, int count)
+{
+    return value >> count | value << (32 - count);
+}
+
+/* Pads data as SHA-1 and SHA-2 do, compresses every 64-byte block into state, and writes the first
+   words of state as lowercase hex. */
+static int rb_sha_digest(const unsigned char *data, size_t length, uint32_t *state, size_t words,
+    void (*compress)(uint32_t *, const unsigned char *), char *output, size_t capacity)
+{
+    unsigned char tail[128] = {0}, digest[32];
+    size_t whole = length / 64 * 64, rest = length - whole, tail_length = rest < 56 ? 64 : 128;
+    uint64_t bits = (uint64_t)length * 8;
+    for (size_t offset = 0; offset < whole; offset += 64)
+        compress(state, data + offset);
+    memcpy(tail, data + whole, rest);
+    tail[rest] = 0x80;
+    for (int index = 0; index < 8; index++)
+        tail[tail_length - 1 - index] = (unsigned char)(bits >> (8 * index));
+    for (size_t offset = 0; offset < tail_length; offset += 64)
+        compress(state, tail + offset);
+    for (size_t index = 0; index < words * 4; index++)
+        digest[index] = (unsigned char)(state[index / 4] >> (24 - 8 * (index % 4)));
+    return rb_crypto_hex_encode(digest, words * 4, output, capacity);
+}
+
+static void rb_sha1_compress(uint32_t *state, const unsigned char *block)
+{
+    uint32_t schedule[80], a = state[0], b = state[1], c = state[2], d = state[3], e = state[4];
+    for (int index = 0; index < 80; index++) {
+        uint32_t mixed, constant, next;
+        schedule[index] = index < 16 ? rb_load_big_endian(block + index * 4) :
+            rb_rotate_left(schedule[index - 3] ^ schedule[index - 8] ^ schedule[index - 14] ^ schedule[index - 16], 1);
+        if (index < 20)
+            mixed = (b & c) | (~b & d), constant = 0x5a827999;
+        else if (index < 40)
+            mixed = b ^ c ^ d, constant = 0x6ed9eba1;
+        else if (index < 60)
+            mixed = (b & c) | (b & d) | (c & d), constant = 0x8f1bbcdc;
+        else
+            mixed = b ^ c ^ d, constant = 0xca62c1d6;
+        next = rb_rotate_left(a, 5) + mixed + e + constant + schedule[index];
+        e = d, d = c, c = rb_rotate_left(b, 30), b = a, a = next;
+    }
+    state[0] += a, state[1] += b, state[2] += c, state[3] += d, state[4] += e;
+}
+
+static const uint32_t rb_sha256_constants[64] = {
+    0x428a2f98, 0x71374491, 0xb5c0fbcf, 0xe9b5dba5, 0x3956c25b, 0x59f111f1, 0x923f82a4, 0xab1c5ed5,
+    0xd807aa98, 0x12835b01, 0x243185be, 0x550c7dc3, 0x72be5d74, 0x80deb1fe, 0x9bdc06a7, 0xc19bf174,
+    0xe49b69c1, 0xefbe4786, 0x0fc19dc6, 0x240ca1cc, 0x2de92c6f, 0x4a7484aa, 0x5cb0a9dc, 0x76f988da,
+    0x983e5152, 0xa831c66d, 0xb00327c8, 0xbf597fc7, 0xc6e00bf3, 0xd5a79147, 0x06ca6351, 0x14292967,
+    0x27b70a85, 0x2e1b2138, 0x4d2c6dfc, 0x53380d13, 0x650a7354, 0x766a0abb, 0x81c2c92e, 0x92722c85,
+    0xa2bfe8a1, 0xa81a664b, 0xc24b8b70, 0xc76c51a3, 0xd192e819, 0xd6990624, 0xf40e3585, 0x106aa070,
+    0x19a4c116, 0x1e376c08, 0x2748774c, 0x34b0bcb5, 0x391c0cb3, 0x4ed8aa4a, 0x5b9cca4f, 0x682e6ff3,
+    0x748f82ee, 0x78a5636f, 0x84c87814, 0x8cc70208, 0x90befffa, 0xa4506ceb, 0xbef9a3f7, 0xc67178f2,
+};
+
+static void rb_sha256_compress(uint32_t *state, const unsigned char *block)
+{
+    uint32_t schedule[64], work[8];
+    memcpy(work, state, sizeof work);
+    for (int index = 0; index < 64; index++) {
+        uint32_t first, second;
+        if (index < 16)
+            schedule[index] = rb_load_big_endian(block + index * 4);
+        else
+            schedule[index] = schedule[index - 16] + schedule[index - 7] +
+                (rb_rotate_right(schedule[index - 15], 7) ^ rb_rotate_right(schedule[index - 15], 18) ^ schedule[index - 15] >> 3) +
+                (rb_rotate_right(schedule[index - 2], 17) ^ rb_rotate_right(schedule[index - 2], 19) ^ schedule[index - 2] >> 10);
+        first = work[7] + (rb_rotate_right(work[4], 6) ^ rb_rotate_right(work[4], 11) ^ rb_rotate_right(work[4], 25)) +
+            ((work[4] & work[5]) ^ (~work[4] & work[6])) + rb_sha256_constants[index] + schedule[index];
+        second = (rb_rotate_right(work[0], 2) ^ rb_rotate_right(work[0], 13) ^ rb_rotate_right(work[0], 22)) +
+            ((work[0] & work[1]) ^ (work[0] & work[2]) ^ (work[1] & work[2]));
+        memmove(work + 1, work, 7 * sizeof *work);
+        work[4] += first;
+        work[0] = first + second;
+    }
+    for (int index = 0; index < 8; index++)
+        state[index] += work[index];
+}
+
+static int rb_crypto_sha1(const unsigned char *data, size_t length, char *output, size_t capacity)
+{
+    uint32_t state[5] = {0x67452301, 0xefcdab89, 0x98badcfe, 0x10325476, 0xc3d2e1f0};
+    return rb_sha_digest(data, length, state, 5, rb_sha1_compress, output, capacity);
+}
+
+static int rb_crypto_sha224(const unsigned char *data, size_t length, char *output, size_t capacity)
+{
+    uint32_t state[8] = {0xc1059ed8, 0x367cd507, 0x3070dd17, 0xf70e5939, 0xffc00b31, 0x68581511, 0x64f98fa7, 0xbefa4fa4};
+    return rb_sha_digest(data, length, state, 7, rb_sha256_compress, output, capacity);
+}
+
+static int rb_crypto_sha256(const unsigned char *data, size_t length, char *output, size_t capacity)
+{
+    uint32_t state[8] = {0x6a09e667, 0xbb67ae85, 0x3c6ef372, 0xa54ff53a, 0x510e527f, 0x9b05688c, 0x1f83d9ab, 0x5be0cd19};
+    return rb_sha_digest(data, length, state, 8, rb_sha256_compress, output, capacity);
+}
+
+static uint32_t rb_crypto_crc32(const unsigned char *data, size_t length)
+{
+    uint32_t crc = 0xffffffffu;
+    for (size_t index = 0; index < length; index++) {
+        crc ^= data[index];
+        for (int bit = 0; bit < 8; bit++)
+            crc = crc >> 1 ^ (0xedb88320u & (0u - (crc & 1)));
+    }
+    return ~crc;
+}
+
+/* The whole file's text, NUL-terminated, to be freed; NULL when it cannot be read. */
+static char *rb_json_load(const char *path)
+{
+    FILE *file = fopen(path, "rb");
+    char *text = NULL;
+    long size;
+    if (file == NULL)
+        return NULL;
+    if (fseek(file, 0, SEEK_END) == 0 && (size = ftell(file)) >= 0 && fseek(file, 0, SEEK_SET) == 0 &&
+        (text = malloc((size_t)size + 1)) != NULL) {
+        text[fread(text, 1, (size_t)size, file)] = '\0';
+        if (ferror(file)) {
+            free(text);
+            text = NULL;
+        }
+    }
+    fclose(file);
+    return text;
+}
+
+static int rb_json_read_file(const char *path, char *output, size_t capacity)
+{
+    char *text = rb_json_load(path);
+    int fits = text != NULL && rb_string_copy(output, capacity, text);
+    free(text);
+    return fits;
+}
+
+static int rb_json_write_file(const char *path, const char *text)
+{
+    FILE *file = fopen(path, "wb");
+    int written;
+    if (file == NULL)
+        return 0;
+    written = fputs(text, file) >= 0;
+    return fclose(file) == 0 && written;
+}
+
+static int rb_json_encode_string(const char *text, char *output, size_t capacity)
+{
+    const char *named = "\"\\\b\f\n\r\t", *letters = "\"\\bfnrt";
+    size_t length = 0;
+    if (capacity < 3)
+        return 0;
+    output[length++] = '"';
+    for (; *text != '\0'; text++) {
+        const char *escape = strchr(named, *text);
+        char piece[8] = {*text};
+        if (escape != NULL)
+            piece[0] = '\\', piece[1] = letters[escape - named];
+        else if ((unsigned char)*text < 0x20)
+            snprintf(piece, sizeof piece, "\\u%04x", (unsigned char)*text);
+        if (length + strlen(piece) + 1 >= capacity)
+            return 0;
+        memcpy(output + length, piece, strlen(piece));
+        length += strlen(piece);
+    }
+    output[length++] = '"';
+    output[length] = '\0';
+    return 1;
+}
+
+static int rb_json_write_string_file(const char *path, const char *token, const char *text)
+{
+    size_t token_capacity = strlen(token) * 6 + 3, text_capacity = strlen(text) * 6 + 3;
+    char *object = malloc(token_capacity + text_capacity + 3);
+    int written = 0;
+    if (object != NULL) {
+        object[0] = '{';
+        rb_json_encode_string(token, object + 1, token_capacity);
+        strcat(object, ":");
+        rb_json_encode_string(text, object + strlen(object), text_capacity);
+        strcat(object, "}");
+        written = rb_json_write_file(path, object);
+    }
+    free(object);
+    return written;
+}
+
+static const char *rb_json_space(const char *at)
+{
+    while (*at == ' ' || *at == '\t' || *at == '\n' || *at == '\r')
+        at++;
+    return at;
+}
+
+static int rb_json_hex4(const char *at, uint32_t *point)
+{
+    *point = 0;
+    for (int index = 0; index < 4; index++) {
+        int digit = rb_hex_digit(at[index]);
+        if (digit < 0)
+            return 0;
+        *point = *point << 4 | (uint32_t)digit;
+    }
+    return 1;
+}
+
+static size_t rb_utf8_encode(uint32_t point, char *bytes)
+{
+    if (point < 0x80) {
+        bytes[0] = (char)point;
+        return 1;
+    }
+    if (point < 0x800) {
+        bytes[0] = (char)(0xc0 | point >> 6);
+        bytes[1] = (char)(0x80 | (point & 0x3f));
+        return 2;
+    }
+    if (point < 0x10000) {
+        bytes[0] = (char)(0xe0 | point >> 12);
+        bytes[1] = (char)(0x80 | (point >> 6 & 0x3f));
+        bytes[2] = (char)(0x80 | (point & 0x3f));
+        return 3;
+    }
+    bytes[0] = (char)(0xf0 | point >> 18);
+    bytes[1] = (char)(0x80 | (point >> 12 & 0x3f));
+    bytes[2] = (char)(0x80 | (point >> 6 & 0x3f));
+    bytes[3] = (char)(0x80 | (point & 0x3f));
+    return 4;
+}
+
+/* Reads the JSON string that starts at `at`, unescaped into output when output is not NULL.
+   Returns the text after it, or NULL when it is malformed or does not fit. */
+static const char *rb_json_string(const char *at, char *output, size_t capacity)
+{
+    const char *escapes = "\"\\/bfnrt";
+    size_t length = 0;
+    if (*at++ != '"')
+        return NULL;
+    while (*at != '"') {
+        const char *named = at[0] == '\\' && at[1] != '\0' ? strchr(escapes, at[1]) : NULL;
+        char bytes[4] = {*at};
+        size_t count = 1;
+        uint32_t point, low;
+        if ((unsigned char)*at < 0x20)
+            return NULL;
+        if (*at != '\\')
+            at++;
+        else if (named != NULL) {
+            bytes[0] = "\"\\/\b\f\n\r\t"[named - escapes];
+            at += 2;
+        } else if (at[1] == 'u' && rb_json_hex4(at + 2, &point)) {
+            if (point >= 0xdc00 && point <= 0xdfff)
+                return NULL;
+            if (point >= 0xd800 && point < 0xdc00) {
+                if (at[6] != '\\' || at[7] != 'u' || !rb_json_hex4(at + 8, &low) || low < 0xdc00 || low > 0xdfff)
+                    return NULL;
+                point = 0x10000 + ((point - 0xd800) << 10) + (low - 0xdc00);
+                at += 6;
+            }
+            count = rb_utf8_encode(point, bytes);
+            at += 6;
+        } else
+            return NULL;
+        if (output != NULL) {
+            if (length + count >= capacity)
+                return NULL;
+            memcpy(output + length, bytes, count);
+        }
+        length += count;
+    }
+    if (output != NULL) {
+        if (length >= capacity)
+            return NULL;
+        output[length] = '\0';
+    }
+    return at + 1;
+}
+
+/* Skips the JSON value at `at`; the text after it, or NULL when it is malformed. */
+static const char *rb_json_skip(const char *at)
+{
+    char *end;
+    at = rb_json_space(at);
+    if (*at == '"')
+        return rb_json_string(at, NULL, 0);
+    if (*at == '{' || *at == '[') {
+        char close = *at == '{' ? '}' : ']';
+        at = rb_json_space(at + 1);
+        if (*at == close)
+            return at + 1;
+        for (;;) {
+            if (close == '}') {
+                if ((at = rb_json_string(rb_json_space(at), NULL, 0)) == NULL)
+                    return NULL;
+                at = rb_json_space(at);
+                if (*at++ != ':')
+                    return NULL;
+            }
+            if ((at = rb_json_skip(at)) == NULL)
+                return NULL;
+            at = rb_json_space(at);
+            if (*at == close)
+                return at + 1;
+            if (*at++ != ',')
+                return NULL;
+        }
+    }
+    if (strncmp(at, "true", 4) == 0 || strncmp(at, "null", 4) == 0)
+        return at + 4;
+    if (strncmp(at, "false", 5) == 0)
+        return at + 5;
+    if (*at != '-' && !isdigit((unsigned char)*at))
+        return NULL;
+    strtod(at, &end);
+    return end != at ? end : NULL;
+}
+
+/* Loads the file into *text (to be freed) and finds the member key of its top-level object:
+   the text of the member's value, or NULL. */
+static const char *rb_json_member(const char *path, const char *key, char **text)
+{
+    const char *at;
+    char *name;
+    if ((*text = rb_json_load(path)) == NULL)
+        return NULL;
+    at = rb_json_space(*text);
+    if (*at++ != '{' || (name = malloc(strlen(at) + 1)) == NULL)
+        return NULL;
+    while ((at = rb_json_string(rb_json_space(at), name, strlen(at) + 1)) != NULL) {
+        at = rb_json_space(at);
+        if (*at++ != ':')
+            break;
+        at = rb_json_space(at);
+        if (strcmp(name, key) == 0) {
+            free(name);
+            return at;
+        }
+        if ((at = rb_json_skip(at)) == NULL)
+            break;
+        at = rb_json_space(at);
+        if (*at++ != ',')
+            break;
+    }
+    free(name);
+    return NULL;
+}
+
+static int rb_json_get_string(const char *path, const char *key, char *output, size_t capacity)
+{
+    char *text;
+    const char *at = rb_json_member(path, key, &text);
+    int found = at != NULL && rb_json_string(at, output, capacity) != NULL;
+    free(text);
+    return found;
+}
+
+static int rb_json_get_number(const char *path, const char *key, double *value)
+{
+    char *text, *end;
+    const char *at = rb_json_member(path, key, &text);
+    int found = 0;
+    if (at != NULL && (*at == '-' || isdigit((unsigned char)*at))) {
+        double number = strtod(at, &end);
+        if ((found = end != at))
+            *value = number;
+    }
+    free(text);
+    return found;
+}
+
+static int rb_json_get_boolean(const char *path, const char *key, int *value)
+{
+    char *text;
+    const char *at = rb_json_member(path, key, &text);
+    int found = at != NULL && (strncmp(at, "true", 4) == 0 || strncmp(at, "false", 5) == 0);
+    if (found)
+        *value = *at == 't';
+    free(text);
+    return found;
+}
