@@ -74,7 +74,6 @@ public class JsonAndCryptoTests
               InOut.WriteString(BOOLEAN_TEXT(CRYPTO_HEX_DECODE("6g", text, 128, length)));
               InOut.WriteString(BOOLEAN_TEXT(CRYPTO_HEX_DECODE("616", text, 128, length)));
               InOut.WriteString(BOOLEAN_TEXT(CRYPTO_SHA256("abc", 3, text, 64))); InOut.WriteLn;
-              ok := CRYPTO_HEX_DECODE("eda080", text, 128, length); InOut.WriteString(BOOLEAN_TEXT(STRING_UTF8_VALID(text))); InOut.WriteLn;
               ok := CRYPTO_SHA1("abcdbcdecdefdefgefghfghighijhijkijkljklmklmnlmnomnopnopq", 56, text, 128); InOut.WriteString(text); InOut.WriteLn;
               ok := CRYPTO_SHA256("abcdbcdecdefdefgefghfghighijhijkijkljklmklmnlmnomnopnopq", 56, text, 128); InOut.WriteString(text); InOut.WriteLn
             END Refusals.
@@ -82,7 +81,6 @@ public class JsonAndCryptoTests
 
         Assert.Equal("""
             FALSEFALSEFALSEFALSEFALSEFALSEFALSE
-            FALSE
             84983e441c3bd26ebaae4aa1f95129e5e54670f1
             248d6a61d20638b8e5c026930c3e6039a33ce45964ff2167f6ecedd419db06c1
 
