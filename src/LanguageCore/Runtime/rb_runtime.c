@@ -183,29 +183,30 @@ static int rb_handle_set_ii(int handle, int key, int value)
     return 1;
 }
 
+static rb_entry *rb_handle_entry(rb_map *map, int key)
+{
+    size_t index = map != NULL ? rb_handle_find(map, key) : 0;
+    return map != NULL && index < map->count && map->entries[index].key == key ? &map->entries[index] : NULL;
+}
+
 static int rb_handle_has_integer(int handle, int key)
 {
-    rb_map *map = rb_handle_map(handle);
-    size_t index;
-    if (map == NULL)
-        return 0;
-    index = rb_handle_find(map, key);
-    return index < map->count && map->entries[index].key == key;
+    return rb_handle_entry(rb_handle_map(handle), key) != NULL;
 }
 
 static int rb_handle_get_ii(int handle, int key)
 {
-    return rb_handle_has_integer(handle, key) ? rb_handle_map(handle)->entries[rb_handle_find(rb_handle_map(handle), key)].value : 0;
+    rb_entry *entry = rb_handle_entry(rb_handle_map(handle), key);
+    return entry != NULL ? entry->value : 0;
 }
 
 static int rb_handle_delete_integer(int handle, int key)
 {
     rb_map *map = rb_handle_map(handle);
-    size_t index;
-    if (!rb_handle_has_integer(handle, key))
+    rb_entry *entry = rb_handle_entry(map, key);
+    if (entry == NULL)
         return 0;
-    index = rb_handle_find(map, key);
-    memmove(map->entries + index, map->entries + index + 1, (map->count - index - 1) * sizeof *map->entries);
+    memmove(entry, entry + 1, (size_t)(map->entries + map->count - entry - 1) * sizeof *entry);
     map->count--;
     return 1;
 }
@@ -690,14 +691,16 @@ static int rb_json_encode_string(const char *text, char *output, size_t capacity
     for (; *text != '\0'; text++) {
         const char *escape = strchr(named, *text);
         char piece[8] = {*text};
+        size_t size;
         if (escape != NULL)
             piece[0] = '\\', piece[1] = letters[escape - named];
         else if ((unsigned char)*text < 0x20)
             snprintf(piece, sizeof piece, "\\u%04x", (unsigned char)*text);
-        if (length + strlen(piece) + 1 >= capacity)
+        size = strlen(piece);
+        if (length + size + 1 >= capacity)
             return 0;
-        memcpy(output + length, piece, strlen(piece));
-        length += strlen(piece);
+        memcpy(output + length, piece, size);
+        length += size;
     }
     output[length++] = '"';
     output[length] = '\0';
@@ -857,12 +860,14 @@ static const char *rb_json_member(const char *path, const char *key, char **text
 {
     const char *at;
     char *name;
+    size_t capacity;
     if ((*text = rb_json_load(path)) == NULL)
         return NULL;
     at = rb_json_space(*text);
-    if (*at++ != '{' || (name = malloc(strlen(at) + 1)) == NULL)
+    capacity = strlen(at);
+    if (*at++ != '{' || (name = malloc(capacity)) == NULL)
         return NULL;
-    while ((at = rb_json_string(rb_json_space(at), name, strlen(at) + 1)) != NULL) {
+    while ((at = rb_json_string(rb_json_space(at), name, capacity)) != NULL) {
         at = rb_json_space(at);
         if (*at++ != ':')
             break;
