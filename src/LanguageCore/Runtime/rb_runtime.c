@@ -505,7 +505,7 @@ static int rb_crypto_base64_decode(const char *text, unsigned char *output, size
                 padding++;
             else if (found == NULL || padding > 0)
                 return 0;
-            group = group << 6 | (uint32_t)(found != NULL && character != '=' ? found - rb_base64_alphabet : 0);
+            group = group << 6 | (uint32_t)(found != NULL ? found - rb_base64_alphabet : 0);
         }
         if (count + 3 - padding >= capacity)
             return 0;
