@@ -27,6 +27,7 @@ internal sealed class ModulaParser
     private int _position;
     private int _temporary;
     private int _loopDepth;
+    private int _exitLabel;
     private bool _needsIo;
     private bool _needsIoWriteText;
     private bool _needsIoWriteInteger;
@@ -341,6 +342,8 @@ internal sealed class ModulaParser
             Expect("DO");
             output.Append("    while (").Append(ConditionExpression(whileCondition)).AppendLine(") {");
             _loopDepth++;
+            int outerExit = _exitLabel;
+            _exitLabel = 0;
             StringBuilder loop = new();
             EmitBlock(loop, "END");
             _loopDepth--;
@@ -348,12 +351,15 @@ internal sealed class ModulaParser
             Expect("END");
             Match(";");
             output.AppendLine("    }");
+            EmitExitLabel(output, outerExit);
             return;
         }
         if (Match("REPEAT"))
         {
             output.AppendLine("    do {");
             _loopDepth++;
+            int outerExit = _exitLabel;
+            _exitLabel = 0;
             StringBuilder repeatLoop = new();
             EmitBlock(repeatLoop, "UNTIL");
             _loopDepth--;
@@ -362,6 +368,7 @@ internal sealed class ModulaParser
             string untilCondition = ParseExpression();
             Match(";");
             output.Append("    } while (!(").Append(untilCondition).AppendLine("));");
+            EmitExitLabel(output, outerExit);
             return;
         }
         if (Match("FOR"))
@@ -388,6 +395,8 @@ internal sealed class ModulaParser
                 .Append(" >= ").Append(limit).Append("); ").Append(control.Name).Append(" += (int32_t)")
                 .Append(stepName).AppendLine(") {");
             _loopDepth++;
+            int outerExit = _exitLabel;
+            _exitLabel = 0;
             StringBuilder loop = new();
             EmitBlock(loop, "END");
             _loopDepth--;
@@ -395,12 +404,15 @@ internal sealed class ModulaParser
             Expect("END");
             Match(";");
             output.AppendLine("        }").AppendLine("    }");
+            EmitExitLabel(output, outerExit);
             return;
         }
         if (Match("LOOP"))
         {
             output.AppendLine("    for (;;) {");
             _loopDepth++;
+            int outerExit = _exitLabel;
+            _exitLabel = 0;
             StringBuilder loop = new();
             EmitBlock(loop, "END");
             _loopDepth--;
@@ -408,21 +420,23 @@ internal sealed class ModulaParser
             Expect("END");
             Match(";");
             output.AppendLine("    }");
+            EmitExitLabel(output, outerExit);
             return;
         }
         if (Match("EXIT"))
         {
             if (_loopDepth == 0) Error(Previous, "EXIT is valid only inside a loop.");
+            if (_exitLabel == 0) _exitLabel = ++_temporary;
             if (Match("WHEN"))
             {
                 string exitCondition = ParseExpression();
                 Match(";");
-                output.Append("    if (").Append(ConditionExpression(exitCondition)).AppendLine(") break;");
+                output.Append("    if (").Append(ConditionExpression(exitCondition)).Append(") goto _m2_exit").Append(_exitLabel).AppendLine(";");
             }
             else
             {
                 Match(";");
-                output.AppendLine("    break;");
+                output.Append("    goto _m2_exit").Append(_exitLabel).AppendLine(";");
             }
             return;
         }
@@ -490,6 +504,13 @@ internal sealed class ModulaParser
             return;
         }
         Error(Current, $"Unsupported statement beginning with '{Current.Text}'.");
+    }
+
+    // EXIT leaves its loop by a label after it, since a break inside a CASE would leave only the switch.
+    private void EmitExitLabel(StringBuilder output, int outerExit)
+    {
+        if (_exitLabel != 0) output.Append("    _m2_exit").Append(_exitLabel).AppendLine(": ;");
+        _exitLabel = outerExit;
     }
 
     private void EmitCase(StringBuilder output)
@@ -1133,7 +1154,7 @@ internal sealed class ModulaParser
             "OR" => ("||", 1),
             "AND" => ("&&", 2),
             "=" => ("==", 3),
-            "#" => ("!=", 3),
+            "#" or "<>" => ("!=", 3),
             "<" => ("<", 3),
             "<=" => ("<=", 3),
             ">" => (">", 3),
@@ -1233,7 +1254,7 @@ internal sealed class ModulaParser
             else
             {
                 string digraph = i + 1 < source.Length ? source.Substring(i, 2) : string.Empty;
-                if (digraph is ":=" or ".." or "<=" or ">=")
+                if (digraph is ":=" or ".." or "<=" or ">=" or "<>")
                 {
                     Advance(source[i]); Advance(source[i]);
                     tokens.Add(new M2Token(M2TokenKind.Symbol, digraph, tokenLine, tokenColumn));

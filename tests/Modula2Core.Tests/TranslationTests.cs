@@ -41,11 +41,14 @@ public class TranslationTests
               REPEAT i := i + 1 UNTIL i * i > 50;
               InOut.WriteInt(n, 0); InOut.WriteInt(i, 3); InOut.WriteLn;
               LOOP n := n - 100; EXIT WHEN n < 0 END;
-              InOut.WriteInt(n MOD 10, 0); InOut.WriteLn
+              InOut.WriteInt(n MOD 10, 0); InOut.WriteLn;
+              i := 0;
+              LOOP i := i + 1; CASE i OF 4: EXIT ELSE END; EXIT WHEN i > 9 END;
+              IF i <> n THEN InOut.WriteInt(i, 0) END; InOut.WriteLn
             END Shapes.
             """;
 
-        Assert.Equal("20\n9\nmid\nother\n243  8\n-7\n", CProgram.Run(source));
+        Assert.Equal("20\n9\nmid\nother\n243  8\n-7\n4\n", CProgram.Run(source));
     }
 
     [Fact]
