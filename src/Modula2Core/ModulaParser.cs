@@ -280,8 +280,8 @@ internal sealed class ModulaParser
         Expect(";");
         _currentProcedure = safe;
         StringBuilder body = new();
-        if (Match("BEGIN")) EmitBlock(body, "END");
-        else EmitBlock(body, "END");
+        Match("BEGIN");
+        EmitBlock(body, "END");
         Expect("END");
         if (IsIdentifier())
         {
