@@ -653,7 +653,6 @@ internal sealed class ModulaParser
                     Error(target, "ReadReal requires REAL storage.");
                 int temporary = ++_temporary;
                 string temporaryName = "_m2_input" + temporary.ToString();
-                _needsIoReadNumber = true;
                 output.Append("    { double ").Append(temporaryName).Append(" = 0.0; if (rb_console_read_number(&")
                     .Append(temporaryName).Append(") ) ").Append(name).Append(" = (")
                     .Append(variable.CType).Append(")").Append(temporaryName).AppendLine("; }");
