@@ -819,7 +819,7 @@ internal sealed class ModulaParser
         if (intrinsic is "STRING_COPY" or "STRING_CONCAT")
         {
             string output = ReadCharBuffer(); Expect(","); string capacity = ParseExpression(); Expect(",");
-            string first = ReadTextPointer(), text = first; if (intrinsic == "STRING_CONCAT") { Expect(","); text += "," + ReadTextPointer(); } Expect(")");
+            string text = ReadTextPointer(); if (intrinsic == "STRING_CONCAT") { Expect(","); text += "," + ReadTextPointer(); } Expect(")");
             string function = intrinsic == "STRING_COPY" ? "rb_string_copy" : "rb_string_concat";
             string prototype = intrinsic == "STRING_COPY" ? "int rb_string_copy(char*,size_t,const char*);" : "int rb_string_concat(char*,size_t,const char*,const char*);";
             _runtimePrototypes.Add(prototype); return $"{function}({output},(size_t)({capacity}),{text})";
